@@ -1,3 +1,5 @@
+using SelviFen.Scripts.App;
+
 namespace SelviFen.Scripts.Diagnose
 {
     /// <summary>

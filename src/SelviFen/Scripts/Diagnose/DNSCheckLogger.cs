@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using SelviFen.Scripts.App;
 
 namespace SelviFen.Scripts.Diagnose
 {

@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
+using SelviFen.Scripts.App;
 
 namespace SelviFen.Scripts.Diagnose
 {

@@ -1,0 +1,7 @@
+namespace implement.Networking
+{
+	[System.Serializable]
+	public abstract class ApiResponse
+	{
+	}
+}
