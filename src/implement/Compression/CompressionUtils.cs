@@ -171,7 +171,7 @@ namespace implement.Compression
             return false;
         }
 
-        private static bool IsInsideFolder(string folder, string path)
+        internal static bool IsInsideFolder(string folder, string path)
         {
             string root = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
             if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
