@@ -17,12 +17,15 @@ done
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 log=$(mktemp)
-PATH="$root/stubs:$PATH" MONO_IOMAP=all xvfb-run -a \
+# The tests write into the user's temp and profile folders: give them folders of their own.
+sandbox=$(mktemp -d)
+mkdir -p "$sandbox/home" "$sandbox/tmp"
+HOME="$sandbox/home" TMPDIR="$sandbox/tmp" PATH="$root/stubs:$PATH" MONO_IOMAP=all xvfb-run -a \
     mono "$runner" tests/bin/Debug/net48/SelviFen.Tests.dll -parallel none 2>&1 | tee "$log"
 status=${PIPESTATUS[0]}
 
 summary=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$log" | tail -n 1)
-rm -f "$log"
+rm -rf "$log" "$sandbox"
 total=$(echo "$summary" | sed -E 's/.*Total: ([0-9]+).*/\1/')
 errors=$(echo "$summary" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
 failed=$(echo "$summary" | sed -E 's/.*Failed: ([0-9]+).*/\1/')

@@ -10,7 +10,7 @@ namespace SelviFen.Scripts.App.Diag.Processes
     using System.Threading;
     using System.Threading.Tasks;
     using SelviFen.Scripts.App.Diag.HealthCheck;
-    using SelviFen.Scripts.App.Diag.implement;
+    using implement;
     using SelviFen.Scripts.App.Diag.Logger;
 
     public class DiagSystem : DiagBase
@@ -505,7 +505,7 @@ namespace SelviFen.Scripts.App.Diag.Processes
                 }
                 else if (!info.IsSupported)
                 {
-                    _chart.WriteProblem(DiagHelthProblemType.Arm64Architecture, info.ArchitectureName + " is that is not supported architecture.");
+                    _chart.WriteProblem(DiagHelthProblemType.UnsupportedArchitecture, info.ArchitectureName + " is that is not supported architecture.");
                 }
 
                 // The first NextValue of a rate counter always returns 0; the second call, 1 s
@@ -547,7 +547,7 @@ namespace SelviFen.Scripts.App.Diag.Processes
 
                 if (info.NotEnoughFreeMemory)
                 {
-                    _chart.WriteProblem(DiagHelthProblemType.LessTotalMemory,
+                    _chart.WriteProblem(DiagHelthProblemType.LessAvailableMemory,
                         "Not enough available memory. " + info.MinMemoryFreeGBDisplay + " or more of memory"
                         + " is recommended.");
                 }
@@ -575,7 +575,7 @@ namespace SelviFen.Scripts.App.Diag.Processes
 
                 if (info.NotEnoughFreeSpace)
                 {
-                    _chart.WriteProblem(DiagHelthProblemType.LessTotalMemory,
+                    _chart.WriteProblem(DiagHelthProblemType.LessAvailableDisk,
                         "Not enough disk space. More than " + info.MinDiskFreeGBDisplay + " of disk space is recommended.");
                 }
             }
