@@ -1,10 +1,10 @@
-using SelviFen.Resources.Scripts;
+using implement;
 using SelviFen.Scripts.App.Controls;
 using SelviFen.Scripts.App.Event;
 using System;
 using System.Windows.Forms;
-using static SelviFen.Resources.Scripts.Log;
-using static SelviFen.Resources.Scripts.Util;
+using static implement.Log;
+using static implement.Util;
 using implement.Framework;
 
 namespace SelviFen.Scripts.App
