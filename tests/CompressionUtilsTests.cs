@@ -26,6 +26,23 @@ public class CompressionUtilsTests
     }
 
     [Fact]
+    public void GzippedFileComesBack()
+    {
+        Log.Logger = new DiagLogger();
+        using (var run = new DiagRun())
+        {
+            var source = Path.Combine(run.Root, "lnc.log");
+            File.WriteAllText(source, "launcher log");
+
+            Assert.True(CompressionUtils.TryCompress(new FileInfo(source), Path.Combine(run.Root, "gz")));
+            var back = Path.Combine(run.Root, "back", "lnc.log");
+            Assert.True(CompressionUtils.TryDecompress(Path.Combine(run.Root, "gz", "lnc.log.gz"), back));
+
+            Assert.Equal("launcher log", File.ReadAllText(back));
+        }
+    }
+
+    [Fact]
     public void ZipExtractionSkipsAnEntryOutsideTheFolder()
     {
         var lines = new List<string>();

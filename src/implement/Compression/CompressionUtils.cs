@@ -23,7 +23,7 @@ namespace implement.Compression
                     Directory.CreateDirectory(destPath);
                 }
 
-                int index = sourceFile.FullName.LastIndexOf("\\");
+                int index = sourceFile.FullName.LastIndexOf(Path.DirectorySeparatorChar);
                 if (-1 == index)
                 {
                     Log.Logger.LogError(string.Format("{0}", sourceFile.FullName));
