@@ -33,9 +33,9 @@ public class _e_key_type
         return ((a) & 0xffffffff) | ((b & 0xffffffff) << 32);
     }
 
-    public static int HIDWORD(int a)
+    public static int HIDWORD(long a)
     {
-        return a;
+        return (int)(a >> 32);
     }
 
     public static int LODWORD(int a)

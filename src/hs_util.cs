@@ -103,7 +103,7 @@ public class HSMd5
 
     public void MD5Update(ref byte[] buf, uint len, int start_idx)
     {
-        int real_buf = 0;
+        int real_buf = start_idx;
         uint t;
         t = bits[0];
 

@@ -124,20 +124,26 @@ public class NetworkerTests : IDisposable, callback_app
         Assert.Contains("OnDisconnected no_error", _calls);
     }
 
+    /// <summary>
+    /// Port 0 stands for a port that was just closed. After the failure a connect to the server
+    /// is not refused as already connected.
+    /// </summary>
     [Theory]
-    [InlineData(false, "except_OnConnect_func")]
-    [InlineData(true, "except_Connect_func")]
-    public void FailedConnectEndsInOnDisconnected(bool noIp, string error)
+    [InlineData("127.0.0.1", 0, "except_OnConnect_func")]
+    [InlineData("not an address", 0, "except_Connect_func")]
+    [InlineData("127.0.0.1", 65536, "except_Connect_func")]
+    public void FailedConnectEndsInOnDisconnected(string host, int port, string error)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        _net.ls_create(noIp ? "not an address" : "127.0.0.1", closedPort);
+        _net.ls_create(host, port == 0 ? closedPort : port);
         _net.ls_connect();
 
         Assert.True(PopUntil("OnDisconnected " + error));
         Assert.DoesNotContain("OnConnected", _calls);
+        Connect();
     }
 }

@@ -104,6 +104,14 @@ public class PacketCodecTests
     }
 
     [Fact]
+    public void DigestFromAnOffsetCoversTheBytesFromThere()
+    {
+        var bytes = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
+        var send = new HSSendBuffer();
+        Assert.Equal(send.GetMemoryDigest(bytes.Skip(30).ToArray(), 70, 0), send.GetMemoryDigest(bytes, 70, 30));
+    }
+
+    [Fact]
     public void MakeKeyJoinsAddressTypeAndPort()
     {
         Assert.Equal(unchecked((long)0xC350000704030201UL), _e_key_type.make_key("1.2.3.4", 50000));

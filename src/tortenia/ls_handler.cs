@@ -281,7 +281,7 @@ namespace tortenia
                     }
                 }
             }
-            catch (CustomException e)
+            catch (Exception e)
             {
                 push_received(new PacketObject(_e_pk_event.error_log, 0, 0, "Connect exception ex:" + e.Message));
 
