@@ -69,4 +69,27 @@ public class CompressionUtilsTests
             Assert.Single(lines, l => l.Contains("[ERROR]") && l.Contains("../escape.txt"));
         }
     }
+
+    [Fact]
+    public void ZipExtractionMakesTheFolderEntries()
+    {
+        Log.Logger = new DiagLogger();
+        using (var run = new DiagRun())
+        {
+            var zipPath = Path.Combine(run.Root, "logs.zip");
+            using (var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("logs/");
+                archive.CreateEntry("logs/empty/");
+                using (var writer = new StreamWriter(archive.CreateEntry("logs/a.txt").Open())) writer.Write("a");
+            }
+            var dest = Path.Combine(run.Root, "out");
+
+            Assert.True(CompressionUtils.TryDecompress(zipPath, dest, out List<string> files));
+
+            Assert.Equal(new[] { "logs/a.txt" }, files);
+            Assert.Equal("a", File.ReadAllText(Path.Combine(dest, "logs", "a.txt")));
+            Assert.True(Directory.Exists(Path.Combine(dest, "logs", "empty")));
+        }
+    }
 }

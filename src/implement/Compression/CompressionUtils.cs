@@ -75,7 +75,7 @@ namespace implement.Compression
             {
                 using (FileStream sourceStream = File.Open(sourceFile, FileMode.Open))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(destPath));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destPath)));
 
                     using (FileStream destinationStream = File.Create(destPath))
                     {
@@ -148,7 +148,13 @@ namespace implement.Compression
                             Log.Logger.LogError(string.Format("{0} {1}", destinationFolderPath, entry.FullName));
                             continue;
                         }
-                        Directory.CreateDirectory(Path.GetDirectoryName(completeFileName));
+                        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(completeFileName)));
+                        // A folder entry has no name of its own: its folder is made above.
+                        if (string.IsNullOrEmpty(entry.Name))
+                        {
+                            ++index;
+                            continue;
+                        }
 
                         using (Stream s = entry.Open())
                         {
@@ -164,8 +170,9 @@ namespace implement.Compression
                     return count == index;
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Log.Logger.LogException(e);
             }
 
             return false;
