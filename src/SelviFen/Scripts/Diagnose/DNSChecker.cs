@@ -233,7 +233,7 @@ namespace SelviFen.Scripts.Diagnose
         {
             _logger.AppendInfo(_threadId, $"DNSChecker+TraceRouteAsync");
 
-            Ping pingSender              = new Ping();
+            using Ping pingSender        = new Ping();
             PingOptions options          = new PingOptions();
             byte[] buffer                = Encoding.ASCII.GetBytes(pingData);
             result.Pings                 = new List<PingReplyResult>();

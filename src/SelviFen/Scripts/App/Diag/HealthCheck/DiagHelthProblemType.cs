@@ -12,7 +12,7 @@ namespace SelviFen.Scripts.App.Diag.HealthCheck
         RecentCrashDumpInWeek = 100 + 2,
         RecentCrashDumpInMonth = 100 + 3,
 
-        NotFoundProgram = 200 + 2,
+        NotFoundProgram = 200 + 1,
         NotFoundScheme = 200 + 2,
 		NotFoundLauncherJson = 200 + 3,
         FailedToLoadScheme = 200 + 4,
@@ -30,6 +30,6 @@ namespace SelviFen.Scripts.App.Diag.HealthCheck
         LessAvailableDisk = 300 + 21,
 
         LauncherIsRunnning = 400 + 1,
-        ClientIsRunnning = 400 + 1,
+        ClientIsRunnning = 400 + 2,
     }
 }

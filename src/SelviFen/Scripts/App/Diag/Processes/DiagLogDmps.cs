@@ -88,19 +88,19 @@ namespace SelviFen.Scripts.App.Diag.Processes
         }
 
         /// <summary>
-        /// Called after each successful copy. Files that are not dumps count as copied without any
-        /// check. A dump counts only if its creation time can be read.
+        /// Called after each successful copy. Files that are not dumps are copied but not counted.
+        /// A dump counts only if its creation time can be read.
         /// </summary>
         private bool OnCopy(string file)
         {
             var paths = file.Split('.');
             if (paths.Length < 2)
             {
-                return true;
+                return false;
             }
             else if (paths.Last().StartsWith("dmp", StringComparison.InvariantCultureIgnoreCase) == false)
             {
-                return true;
+                return false;
             }
 
             var nowTime = DateTime.UtcNow;

@@ -510,7 +510,7 @@ namespace SelviFen.Scripts.App.Diag.Processes
 
                 // The first NextValue of a rate counter always returns 0; the second call, 1 s
                 // later, gives usage over that interval.
-                PerformanceCounter cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+                using PerformanceCounter cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
                 cpuCounter.NextValue();
                 await Task.Delay(1000);
                 var used = cpuCounter.NextValue();
