@@ -7,7 +7,7 @@ public class HSD_APP_BACKGROUND_REQ : pk_encoder
 
 	public HSD_APP_BACKGROUND_REQ(bool is_background_)
 	{
-        set((ushort)tortenia._e_pk_identity.ID_FIRST_PACKET, (ushort)5, (byte)0, false, tortenia._e_packet_type.None);
+        set((ushort)tortenia._e_pk_identity.ID_FIRST_PACKET, packet.HSD_PK_APP_BACKGROUND_REQ, 0, false, tortenia._e_packet_type.None);
 		is_background = is_background_;
 	}
 

@@ -106,7 +106,7 @@ public class HSRecvBuffer {
         fsm.UpdateState(fsm.HSFsm_3, gabige - HSD_POS_DIGEST, data, HSD_POS_DIGEST);
         fsm.UpdateState(fsm.HSFsm_3, recvPacketSize, data, (int)gabige);
 
-        if(random.CheckGabige(padding, data, 12) == false) {
+        if(random.CheckGabige(padding, data, (int)HSD_MIN_LEN_HEADER) == false) {
             return false;
         }
 

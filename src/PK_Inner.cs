@@ -5,7 +5,7 @@ public class MPCS_SecretNumReq : pk_encoder
 {
     public MPCS_SecretNumReq()
     {
-        set((ushort)tortenia._e_pk_identity.ID_FIRST_PACKET, (ushort)1, (byte)0, false, tortenia._e_packet_type.None);
+        set((ushort)tortenia._e_pk_identity.ID_FIRST_PACKET, packet.HSD_PK_REQ_SECRET_NUM, 0, false, tortenia._e_packet_type.None);
     }
 
     public override bool ReadContent(byte[] buff, ref int index)
@@ -23,7 +23,7 @@ public class MPSC_SecretNumRes : pk_encoder
 {
     public MPSC_SecretNumRes() : base()
     {
-        set((ushort)tortenia._e_pk_identity.ID_FIRST_PACKET, (ushort)2, (byte)0, false, tortenia._e_packet_type.None);
+        set((ushort)tortenia._e_pk_identity.ID_FIRST_PACKET, packet.HSD_PK_RES_SECRET_NUM, 0, false, tortenia._e_packet_type.None);
     }
 
     public uint[] dwSecretNum = new uint[8];
@@ -44,7 +44,7 @@ public class MPCS_SecretCLRPT : pk_encoder
 {
     public MPCS_SecretCLRPT()
     {
-        set((ushort)tortenia._e_pk_identity.ID_FIRST_PACKET, (ushort)3, (byte)0, false, tortenia._e_packet_type.None);
+        set((ushort)tortenia._e_pk_identity.ID_FIRST_PACKET, packet.HSD_PK_RPT_CL_SECRET, 0, false, tortenia._e_packet_type.None);
     }
 
     public override bool ReadContent(byte[] buff, ref int index)

@@ -51,6 +51,6 @@ public class _e_key_type
 
     public static long make_key(string ip_, int port_)
     {
-        return _e_key_type.MAKELONG((int)_e_key_type.ToInt(ip_), _e_key_type.MAKEINT((Int16)7, (Int16)port_));
+        return _e_key_type.MAKELONG((int)_e_key_type.ToInt(ip_), _e_key_type.MAKEINT((Int16)ls_ip_port, (Int16)port_));
     }
 };

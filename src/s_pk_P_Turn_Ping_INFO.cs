@@ -7,7 +7,7 @@ public class s_pk_P_Turn_Ping_INFO : pk_encoder
 
     public s_pk_P_Turn_Ping_INFO()
     {
-        set((ushort)_packet_id.ID_NAT_STUN, (ushort)tortenia._e_pk_naturalturn_pt.P_Turn_Ping_INFO, (byte)0, false, tortenia._e_packet_type.None);
+        set((ushort)_packet_id.ID_NAT_STUN, (ushort)tortenia._e_pk_naturalturn_pt.P_Turn_Ping_INFO, 0, false, tortenia._e_packet_type.None);
     }
 
     public override bool ReadContent(byte[] buf_, ref int idx_)

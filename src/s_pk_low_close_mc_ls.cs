@@ -5,12 +5,12 @@ public class s_pk_low_close_mc_ls : pk_encoder
 {
     public s_pk_low_close_mc_ls()
     {
-        set((ushort)tortenia._e_pk_identity.ID_LOWEVENT, (ushort)3, (byte)0, false, tortenia._e_packet_type.None);
+        set((ushort)tortenia._e_pk_identity.ID_LOWEVENT, packet.HSD_PK_RELAY_CLOSE, 0, false, tortenia._e_packet_type.None);
     }
 
     public s_pk_low_close_mc_ls(long key_, long remote_key_)
     {
-        set((ushort)tortenia._e_pk_identity.ID_LOWEVENT, (ushort)3, (byte)0, false, tortenia._e_packet_type.None);
+        set((ushort)tortenia._e_pk_identity.ID_LOWEVENT, packet.HSD_PK_RELAY_CLOSE, 0, false, tortenia._e_packet_type.None);
 
         key = key_;
         remote_key = remote_key_;

@@ -8,7 +8,7 @@ public class s_pk_low_connect_res : pk_encoder
 
     public s_pk_low_connect_res()
     {
-        set((ushort)tortenia._e_pk_identity.ID_LOWEVENT, (ushort)2, (byte)0, false, tortenia._e_packet_type.None);
+        set((ushort)tortenia._e_pk_identity.ID_LOWEVENT, packet.HSD_PK_RELAY_CONNECT_RES, 0, false, tortenia._e_packet_type.None);
     }
 
     public override bool ReadContent(byte[] buf_, ref int idx_)

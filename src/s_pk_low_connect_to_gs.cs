@@ -7,7 +7,7 @@ public class s_pk_low_connect_to_gs : pk_encoder
 
     private s_pk_low_connect_to_gs(long relay_key_)
     {
-        set((ushort)tortenia._e_pk_identity.ID_LOWEVENT, (ushort)1, (byte)0, false, tortenia._e_packet_type.None);
+        set((ushort)tortenia._e_pk_identity.ID_LOWEVENT, packet.HSD_PK_RELAY_CONNECT_TO_GS, 0, false, tortenia._e_packet_type.None);
 
         _key = relay_key_;
     }

@@ -9,7 +9,7 @@ public class s_pk_low_connect_to_ls : pk_encoder
 
     public s_pk_low_connect_to_ls(long key_, long server_address_, long remote_idx_)
     {
-        set((ushort)tortenia._e_pk_identity.ID_LOWEVENT, (ushort)0, (byte)0, false, tortenia._e_packet_type.None);
+        set((ushort)tortenia._e_pk_identity.ID_LOWEVENT, packet.HSD_PK_RELAY_CONNECT_TO_LS, 0, false, tortenia._e_packet_type.None);
 
         _key = key_;
         _server_address = server_address_;

@@ -411,9 +411,9 @@ namespace tortenia
         /// </summary>
         public bool OnRelayRecv(long gc_key_, bool add_dealy_, UInt16 hv_, UInt16 lv_, PacketObject data_)
         {
-            if (0xFF01 == hv_)
+            if (packet.HSD_PK_RELAY == hv_)
             {
-                if ((ushort)0x0002 == lv_)
+                if (packet.HSD_PK_RELAY_CONNECT_RES == lv_)
                 {
                     s_pk_low_connect_res pk = new s_pk_low_connect_res();
                     if (false == pk.read(data_))
@@ -430,7 +430,7 @@ namespace tortenia
                     }
                     return true;
                 }
-                else if ((ushort)0x0003 == lv_)
+                else if (packet.HSD_PK_RELAY_CLOSE == lv_)
                 {
                     s_pk_low_close_mc_ls pk = new s_pk_low_close_mc_ls();
                     if (false == pk.read(data_))
@@ -453,13 +453,13 @@ namespace tortenia
                 }
 
                 // 최우선 : mobile에서 turn값 셋팅
-                if (21 == hv_)
+                if (packet.HSD_PK_CO == hv_)
                 {
                     // lv 1401 turns the flag on and 1421 turns it off; other lv values leave it.
                     // The flag is set before the app sees the packet.
-                    if (1401 == lv_ || 1421 == lv_)
+                    if (packet.HSD_PK_CO_Select_CMD == lv_ || packet.HSD_PK_CO_Select_RES == lv_)
                     {
-                        var is_turn = 1401 == lv_ ? true : false;
+                        var is_turn = packet.HSD_PK_CO_Select_CMD == lv_ ? true : false;
                         _gc_lists[index]._is_turn = is_turn;
                     }
                 }

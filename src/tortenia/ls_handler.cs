@@ -580,7 +580,7 @@ namespace tortenia
                         recvd_packet.SetBytes(_recv_decripted, usBodySize);
 
                         // 시크릿 넘버가 날라 온 패킷이 있으면 체크.
-                        if (_state.is_state(_e_state.connecting) && (65280 == usHeaderHigh) && (2 == usHeaderLow))
+                        if (_state.is_state(_e_state.connecting) && (packet.HSD_PK_SYSTEM == usHeaderHigh) && (packet.HSD_PK_RES_SECRET_NUM == usHeaderLow))
                         {
                             this.add_connecting_log(_e_connecting_log.recv_SecretNumRes);
                         }
@@ -710,14 +710,14 @@ namespace tortenia
                 if (byIsRelaySend == 0)
                 {
                     // 내부에서 사용하는 패킷인 경우.
-                    if (65280 == usHeaderHigh)
+                    if (packet.HSD_PK_SYSTEM == usHeaderHigh)
                     {
-                        // Header low 0 under 65280 is consumed here and never reaches the app.
-                        if (0 == usHeaderLow)
+                        // The alive ping is consumed here and never reaches the app.
+                        if (packet.HSD_PK_ALIVE_PING == usHeaderLow)
                         {
                             return true;
                         }
-                        else if (2 == usHeaderLow)
+                        else if (packet.HSD_PK_RES_SECRET_NUM == usHeaderLow)
                         {
                             MPSC_SecretNumRes res = new MPSC_SecretNumRes();
                             res.read(po);
@@ -728,12 +728,12 @@ namespace tortenia
                         }
                     }
                     // 중계에 실패한 패킷 정보를 송신한 패킷인 경우.
-                    else if (65282 == usHeaderHigh)
+                    else if (packet.HSD_PK_ERROR == usHeaderHigh)
                     {
                         this._app.OnRecvedError(usHeaderLow, po);
                         return true;
                     }
-                    else if (65281 == usHeaderHigh)
+                    else if (packet.HSD_PK_RELAY == usHeaderHigh)
                     {
                         return this._net.OnRelayRecv(0, bIsClose, usHeaderHigh, usHeaderLow, po);
                     }
@@ -831,9 +831,9 @@ namespace tortenia
 
         private _e_error SendData(bool relay_, long key_, pk_encoder packet_)
         {
-            // Packets with high 65280 or 65281 are kept out of the packet log.
-            if (65280 != packet_.high &&
-                65281 != packet_.high)
+            // System and relay packets are kept out of the packet log.
+            if (packet.HSD_PK_SYSTEM != packet_.high &&
+                packet.HSD_PK_RELAY != packet_.high)
             {
                 _app.OnPacketLog("SendPacket H:" + packet_.high + " L:" + packet_.low);
             }
