@@ -125,7 +125,7 @@ public class HSRecvBuffer {
         uint packed_md5;
 
         packed_md5 = BitConverter.ToUInt32(pBuffer, HSD_POS_DIGEST);
-        Buffer.BlockCopy(BitConverter.GetBytes((int)(0)), 0, pBuffer, HSD_POS_DIGEST, 4);
+        Buffer.BlockCopy(BitConverter.GetBytes(0), 0, pBuffer, HSD_POS_DIGEST, 4);
 
 		md5.MD5Init();
         md5.MD5Update(ref pBuffer, data_len, 0);

@@ -70,11 +70,11 @@ public class HSSendBuffer
         random.MountGabige(padding, ref bpacket, (int)HSD_MIN_LEN_HEADER);
 
         packet_state1 = ~(total_len ^ fsm.GetUpdateState(fsm.HSFsm_0)) & 0x7FFFFFFF;
-        Buffer.BlockCopy(BitConverter.GetBytes((uint)(packet_state1)), 0, bpacket, 0, 4);
+        Buffer.BlockCopy(BitConverter.GetBytes(packet_state1), 0, bpacket, 0, 4);
 
         packet_state2 = fsm.UpdateUintState(fsm.HSFsm_1, packet_state1);
-        Buffer.BlockCopy(BitConverter.GetBytes((uint)(packet_state2)), 0, bpacket, 4, 4);
-        Buffer.BlockCopy(BitConverter.GetBytes((uint)(GetMemoryDigest(bpacket, total_len, 0))), 0, bpacket, (int)HSD_POS_DIGEST, 4);
+        Buffer.BlockCopy(BitConverter.GetBytes(packet_state2), 0, bpacket, 4, 4);
+        Buffer.BlockCopy(BitConverter.GetBytes(GetMemoryDigest(bpacket, total_len, 0)), 0, bpacket, (int)HSD_POS_DIGEST, 4);
 		
         fsm.UpdateState(fsm.HSFsm_3, gabige - HSD_POS_DIGEST, bpacket, (int)HSD_POS_DIGEST);
         fsm.UpdateState(fsm.HSFsm_3, dwSize, bpacket, (int)gabige);

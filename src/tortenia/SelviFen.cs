@@ -387,9 +387,8 @@ namespace tortenia
 
                     if (_ls.is_connected() && option.get_turning_send())
                     {
-                        var dateTime = now - sendTime;
-                        var msg = dateTime.TotalMilliseconds;
-                        if (0 > msg || msg >= option.get_turning_send_time())
+                        var elapsed = (now - sendTime).TotalMilliseconds;
+                        if (0 > elapsed || elapsed >= option.get_turning_send_time())
                         {
                             send_relay_turning_ping_info();
                             sendTime = now;

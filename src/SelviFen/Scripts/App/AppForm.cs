@@ -192,7 +192,7 @@ namespace SelviFen.Scripts.App
                 // TopMost is cleared so the message box can show above the form. Any message box
                 // here ends the process after OK.
                 TopMost = false;
-                var result = MessageBoxEx.Show(
+                MessageBoxEx.Show(
                     this,
                     messageBoxArgs.Message,
                     AppTitle,

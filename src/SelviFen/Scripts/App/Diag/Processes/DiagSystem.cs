@@ -83,8 +83,7 @@ namespace SelviFen.Scripts.App.Diag.Processes
 
                     // Win32_Processor.Architecture is a uint16; the ArchitectureName switch maps
                     // its codes, and unlisted values show as "Unknown(n)".
-                    ushort rawArchitecture = Convert.ToUInt16(cpu["Architecture"]);
-                    info.Architecture = rawArchitecture;
+                    info.Architecture = Convert.ToUInt16(cpu["Architecture"]);
                 }
 
                 return info;
