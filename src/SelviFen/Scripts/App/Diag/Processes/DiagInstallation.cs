@@ -21,7 +21,7 @@ namespace SelviFen.Scripts.App.Diag.Processes
 
         public override async Task DiagAsync()
         {
-            string message;
+            string fileName;
             string filePath;
             _progressStateHandler?.Invoke("Checking the installation folder...");
 
@@ -40,13 +40,13 @@ namespace SelviFen.Scripts.App.Diag.Processes
             _progressStateHandler?.Invoke("Checking AlraNo client files...");
             {
                 _logger.Log("Find root files");
-                message = "AlraNo.exe";
-                filePath = Path.Combine(strInstalledPath, message);
+                fileName = "AlraNo.exe";
+                filePath = Path.Combine(strInstalledPath, fileName);
 
                 var foundFile = File.Exists(filePath);
                 if (foundFile == false)
                 {
-                    _logger.LogError($"{message} is not found at {strInstalledPath}");
+                    _logger.LogError($"{fileName} is not found at {strInstalledPath}");
                     _report.AppendStrings($"It appears that SelviFen.exe was not executed in the installation directory.");
                     _chart.WriteProblem(DiagHelthProblemType.NotFoundProgram,
                         $"'AlraNo.exe' could not be found in the installation directory. Please delete the {strInstalledPath} folder and run the MSI installer to perform a clean installation.");
@@ -54,14 +54,14 @@ namespace SelviFen.Scripts.App.Diag.Processes
                     // executable.
                     return;
                 }
-                _report.AppendStrings($"{message} file found.");
+                _report.AppendStrings($"{fileName} file found.");
             }
 
             _progressStateHandler?.Invoke("Checking AlraNo launcher...");
             {
                 _logger.Log("Find launcher.json");
-                message = "launcher.json";
-                filePath = Path.Combine(strInstalledPath, message);
+                fileName = "launcher.json";
+                filePath = Path.Combine(strInstalledPath, fileName);
                 var launcherJsonExist = File.Exists(filePath);
                 // A missing launcher.json is only a warning, so the remaining checks still run.
                 if (launcherJsonExist == false)

@@ -26,8 +26,8 @@ namespace SelviFen.Scripts.App.Diag.Processes
         private async Task CollectCrashesAsync()
         {
             _progressStateHandler?.Invoke("Gathering crash dump files...");
-            var dmpTempFolder = Util.IsExistTempDirectory("QUALATIX Limited\\AlraNo\\Crashes", out string dmpFolder);
-            if(dmpTempFolder == false)
+            var dmpFolderExist = Util.IsExistTempDirectory("QUALATIX Limited\\AlraNo\\Crashes", out string dmpFolder);
+            if(dmpFolderExist == false)
             {
                 _logger.LogError("Failed to find crash dump folder.");
                 return;
@@ -47,8 +47,8 @@ namespace SelviFen.Scripts.App.Diag.Processes
             _progressStateHandler?.Invoke("Gathering AlraNo client log files...");
 
             _report.AppendString("Gathering Unity-Player logs");
-            var unityLogTempFolder = Util.IsExistUserDirectory("AppData\\LocalLow\\QUALATIX Limited\\AlraNo", out string unityLogFolder);
-            if (unityLogTempFolder == false)
+            var unityLogFolderExist = Util.IsExistUserDirectory("AppData\\LocalLow\\QUALATIX Limited\\AlraNo", out string unityLogFolder);
+            if (unityLogFolderExist == false)
             {
                 _report.AppendString("The directory of the Unity-Player log does not exist.");
                 _logger.LogError("Failed to find Player-Log folder.");
